@@ -14,6 +14,9 @@ if [ -n "$missing" ]; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing || exit 1
 fi
 
+# Mono runs of the library: the code joins paths with backslashes.
+export MONO_IOMAP=all
+
 PIDS=""
 stop() { for pid in $PIDS; do kill "$pid" 2>/dev/null; done; wait 2>/dev/null; }
 trap stop EXIT
@@ -30,6 +33,24 @@ rm -rf "$RUN" && mkdir -p "$RUN"
 PIDS="$PIDS $!"
 export BACKEND_MAILBOX="$RUN/mail"
 wait_port 2525 || exit 1
+
+# TLS for the web stand-ins: a self-signed certificate for localhost and 127.0.0.1, made once,
+# which Mono is told to trust.
+CERT="$ROOT/.cert"
+if [ ! -f "$CERT/cert.pem" ]; then
+  mkdir -p "$CERT"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+    -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
+    -keyout "$CERT/key.pem" -out "$CERT/cert.pem" 2>/dev/null || exit 1
+fi
+cert-sync --user "$CERT/cert.pem" >/dev/null || exit 1
+
+# Web stand-ins: the postcode web service, on https://127.0.0.1:5443.
+dotnet build stubs/Services -v q -nologo -o "$RUN/services" >/dev/null || { echo "stand-in build failed" >&2; exit 1; }
+Kestrel__Certificates__Default__Path="$CERT/cert.pem" Kestrel__Certificates__Default__KeyPath="$CERT/key.pem" \
+  dotnet "$RUN/services/Services.dll" --urls https://127.0.0.1:5443 &
+PIDS="$PIDS $!"
+wait_port 5443 || exit 1
 
 if [ $# -gt 0 ]; then
   "$@"

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Xml;
@@ -20,6 +21,8 @@ namespace belveVio
         string sCreateXMLFilesLocation = "";
         string sCustomerIdentifier = "";
         int iMaxNumOfAddressesToReturn;
+        // The service's base address; the caller's appSettings key PostcoderBaseURL replaces it.
+        string sBaseURL = ConfigurationManager.AppSettings["PostcoderBaseURL"] ?? "https://ws.postcoder.com/pcw/";
 
         static clsWebPostcodeAPI()
         {
@@ -106,7 +109,7 @@ namespace belveVio
                     // The search term is escaped because it goes into the path. A postcode with a
                     // space, such as "SW1W 1AA", would otherwise make the URL invalid. The key is
                     // inserted as given.
-                    HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(string.Format("https://ws.postcoder.com/pcw/{0}/codepoint/{1}/{2}", sWebAPIAccountKey, sMethodName, Uri.EscapeDataString(sSearchTerm)));
+                    HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(string.Format(sBaseURL + "{0}/codepoint/{1}/{2}", sWebAPIAccountKey, sMethodName, Uri.EscapeDataString(sSearchTerm)));
                     oReq.Method = "GET";
                     oReq.Accept = "application/json"; // Request Output in json Format
                     HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse();
@@ -172,7 +175,7 @@ namespace belveVio
                 try
                 {
                     const string sMethodName = "status";
-                    HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(string.Format("https://ws.postcoder.com/pcw/{0}/{1}", sWebAPIAccountKey, sMethodName));
+                    HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(string.Format(sBaseURL + "{0}/{1}", sWebAPIAccountKey, sMethodName));
                     oReq.Method = "GET";
                     oReq.Accept = "application/xml"; // Request Output in xml Format
 
@@ -264,7 +267,7 @@ namespace belveVio
                     sAddressOptions = sAddressOptions + "&identifier=" + sCustomerIdentifier;
 
                     // Construct web request string
-                    string sWebRequest = string.Format("https://ws.postcoder.com/pcw/{0}/{1}/UK/{2}{3}{4}",
+                    string sWebRequest = string.Format(sBaseURL + "{0}/{1}/UK/{2}{3}{4}",
                                                     sWebAPIAccountKey,
                                                     sMethodName,
                                                     Uri.EscapeDataString(sSearchTerm),
@@ -331,7 +334,7 @@ namespace belveVio
                             sPageNum = "?page=" + iPageNum;
 
                             // Call the Allies's Web API to get additional (next) pages
-                            HttpWebRequest oReq2 = (HttpWebRequest)WebRequest.Create(string.Format("https://ws.postcoder.com/pcw/{0}/{1}/UK/{2}{3}{4}",
+                            HttpWebRequest oReq2 = (HttpWebRequest)WebRequest.Create(string.Format(sBaseURL + "{0}/{1}/UK/{2}{3}{4}",
                                                                                         sWebAPIAccountKey,
                                                                                         sMethodName,
                                                                                         Uri.EscapeDataString(sSearchTerm),

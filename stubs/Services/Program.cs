@@ -1,0 +1,13 @@
+// Stand-in web program: one host on this machine serving the stand-ins for the postcode web service,
+// the card-terminal cloud and HMRC's VAT API. Their fixed data is in data.json beside it; their state
+// lives in memory. test.sh starts it with --urls and the certificate it makes.
+using System.Text.Json.Nodes;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.ClearProviders();
+var app = builder.Build();
+var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
+
+Postcoder.Map(app, data["postcoder"]!);
+
+app.Run();
