@@ -9,5 +9,6 @@ var app = builder.Build();
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
 
 Postcoder.Map(app, data["postcoder"]!);
+PaymentHost.Map(app, data["paymentHost"]!);
 
 app.Run();
