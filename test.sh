@@ -14,8 +14,13 @@ if [ -n "$missing" ]; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing || exit 1
 fi
 
-# Mono runs of the library: the code joins paths with backslashes.
+# Mono runs of the library: the code joins paths with backslashes, reads the screen from an X
+# display, asks gdi32.dll's GetDeviceCaps (stubs/gdi32.c, mapped in the callers' BackEnd.dll.config)
+# and opens the sign-in page with the stand-in browser stubs/IExplore.exe.
 export MONO_IOMAP=all
+export PATH="$ROOT/stubs:$PATH"
+export LD_LIBRARY_PATH="$RUN/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export BACKEND_BROWSER="$RUN/browser"
 
 PIDS=""
 stop() { for pid in $PIDS; do kill "$pid" 2>/dev/null; done; wait 2>/dev/null; }
@@ -27,6 +32,12 @@ wait_port() { # $1 port: waits up to 60 s for something to listen on it
 }
 
 rm -rf "$RUN" && mkdir -p "$RUN"
+
+mkdir -p "$RUN/lib" && gcc -shared -fPIC -o "$RUN/lib/libgdi32.so" stubs/gdi32.c -lX11 || exit 1
+Xvfb -displayfd 3 -screen 0 1280x1024x24 -dpi 96 -nolisten tcp 3>"$RUN/display" 2>/dev/null &
+PIDS="$PIDS $!"
+for _ in $(seq 100); do [ -s "$RUN/display" ] && break; sleep 0.1; done
+export DISPLAY=":$(cat "$RUN/display")"
 
 # SMTP stand-in: each message it accepts is a file in $RUN/mail/new.
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" &
@@ -45,7 +56,7 @@ if [ ! -f "$CERT/cert.pem" ]; then
 fi
 cert-sync --user "$CERT/cert.pem" >/dev/null || exit 1
 
-# Web stand-ins: the postcode web service, on https://127.0.0.1:5443.
+# Web stand-ins: the postcode web service, the card-terminal cloud and HMRC's VAT API, on https://127.0.0.1:5443.
 dotnet build stubs/Services -v q -nologo -o "$RUN/services" >/dev/null || { echo "stand-in build failed" >&2; exit 1; }
 Kestrel__Certificates__Default__Path="$CERT/cert.pem" Kestrel__Certificates__Default__KeyPath="$CERT/key.pem" \
   dotnet "$RUN/services/Services.dll" --urls https://127.0.0.1:5443 &

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -123,10 +124,11 @@ namespace selvaLia
             // sandbox and live credentials. Calling them in the other order leaves credentials
             // from the wrong environment.
             bIsTestMode = bTesting;
+            // The caller's appSettings keys of the same names replace the coded addresses.
             if (bTesting)
-                baseURL = SandboxBaseURL;
+                baseURL = ConfigurationManager.AppSettings["SandboxBaseURL"] ?? SandboxBaseURL;
             else
-                baseURL = ProductionBaseURL;
+                baseURL = ConfigurationManager.AppSettings["ProductionBaseURL"] ?? ProductionBaseURL;
         }
 
         //---------------------------------------------------------------

@@ -20,7 +20,6 @@ static class PaymentHost
         var terminals = data["terminals"]!.AsArray();
         var transactions = new Dictionary<string, List<JsonObject>>();
         var reports = new Dictionary<string, JsonObject>();
-        var gate = new SemaphoreSlim(1);
         var pac = app.MapGroup("/pac/terminals");
 
         // Every call needs Basic authentication as hostuser with a listed API key.
@@ -29,8 +28,7 @@ static class PaymentHost
             string auth = context.HttpContext.Request.Headers.Authorization.ToString();
             string user = auth.StartsWith("Basic ") ? Encoding.ASCII.GetString(Convert.FromBase64String(auth.Substring(6))) : "";
             if (!keys.Any(k => user == "hostuser:" + k)) return Error(401, "Invalid credentials.");
-            await gate.WaitAsync();
-            try { return await next(context); } finally { gate.Release(); }
+            return await next(context);
         });
 
         JsonNode? Terminal(string tid) => terminals.FirstOrDefault(t => (string)t!["id"]! == tid);

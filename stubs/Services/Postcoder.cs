@@ -43,12 +43,9 @@ static class Postcoder
 
         app.MapGet("/pcw/{key}/address/UK/{term}", (string key, string term, int? page, bool? postcodeonly, int? lines) =>
         {
-            lock (accounts)
-            {
-                var account = Account(key);
-                if (account == null) return Results.StatusCode(403);
-                account["balance"] = (int)account["balance"]! - 1;
-            }
+            var account = Account(key);
+            if (account == null) return Results.StatusCode(403);
+            account["balance"] = (int)account["balance"]! - 1;
             var found = addresses.Where(a => Plain((string)a!["postcode"]!) == Plain(term) || (postcodeonly != true &&
                 a["lines"]!.AsArray().Append(a["town"]).Any(l => ((string)l!).Contains(term, StringComparison.OrdinalIgnoreCase)))).ToList();
             int from = (page ?? 0) * PageSize;

@@ -8,7 +8,16 @@ builder.Logging.ClearProviders();
 var app = builder.Build();
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
 
+// The stand-ins keep their state in memory and serve one request at a time.
+var gate = new SemaphoreSlim(1);
+app.Use(async (context, next) =>
+{
+    await gate.WaitAsync();
+    try { await next(context); } finally { gate.Release(); }
+});
+
 Postcoder.Map(app, data["postcoder"]!);
 PaymentHost.Map(app, data["paymentHost"]!);
+Hmrc.Map(app, data["hmrc"]!);
 
 app.Run();
