@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Sets up this machine for a run, starts the stand-ins in the background, runs the tests (or the
-# command given as arguments) with the library pointed at them, stops what it started and exits
-# with the tests' (or the command's) status.
+# Sets up this machine for a run, starts the stand-ins in the background, runs the tests (or, with
+# the argument "example", the example) with the library pointed at them, stops what it started and
+# exits with the tests' (or the example's) status.
 set -u
 cd "$(dirname "$0")"
 ROOT=$(pwd)
@@ -63,8 +63,8 @@ Kestrel__Certificates__Default__Path="$CERT/cert.pem" Kestrel__Certificates__Def
 PIDS="$PIDS $!"
 wait_port 5443 || exit 1
 
-if [ $# -gt 0 ]; then
-  "$@"
+if [ "${1:-}" = example ]; then
+  dotnet build example -nologo -v q -clp:NoSummary && mono example/bin/Debug/net48/Example.exe
 else
   dotnet test tests/BackEnd.Tests
 fi
