@@ -45,12 +45,13 @@ PIDS="$PIDS $!"
 export BACKEND_MAILBOX="$RUN/mail"
 wait_port 2525 || exit 1
 
-# TLS for the web stand-ins: a self-signed certificate for localhost and 127.0.0.1, made once,
-# which Mono is told to trust.
+# TLS for the web stand-ins: a self-signed certificate for localhost and 127.0.0.1, made once per
+# checkout, which Mono is told to trust. Mono's store names a certificate by its subject, so each
+# has a subject of its own.
 CERT="$ROOT/.cert"
 if [ ! -f "$CERT/cert.pem" ]; then
   mkdir -p "$CERT"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/OU=Back end stand-ins $(date +%s%N)" \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
     -keyout "$CERT/key.pem" -out "$CERT/cert.pem" 2>/dev/null || exit 1
 fi
