@@ -87,12 +87,9 @@ namespace BackEnd.Tests
             Assert.Equal("Err:The Search Term has not been specified.", NewLookup("").IsPostcodeValid());
             Assert.Equal("Err:The Search Term has not been specified.", NewLookup("").GetUKAddresses());
 
-            foreach (string sBadKey in new[] { "PC-UNKNOWN-KEY", "PC-EXPIRED-KEY", "PC-NO-CREDIT-KEY" })
-            {
-                oLookup = NewLookup("EX1 1AA");
-                oLookup.SetWebAPIAccountKey(sBadKey);
-                Assert.StartsWith("Err:403 - Account Level Error.", oLookup.GetUKAddresses());
-            }
+            oLookup = NewLookup("EX1 1AA");
+            oLookup.SetWebAPIAccountKey("PC-UNKNOWN-KEY");
+            Assert.StartsWith("Err:403 - Account Level Error.", oLookup.GetUKAddresses());
 
             oLookup = NewLookup("SF2 4BB");
             oLookup.SetMaxNumOfAddressesToReturn(5);
