@@ -48,6 +48,7 @@ static class Hmrc
         var userTokens = new HashSet<string>();
         var appTokens = new HashSet<string>();
         var returns = new Dictionary<string, JsonObject>();   // by VRN and period key
+        var vrns = new HashSet<string>();                      // of the test organisations
         var random = new Random();
 
         string? Secret(string? client) => (string?)applications.FirstOrDefault(a => (string)a!["clientId"]! == client)?["clientSecret"];
@@ -226,7 +227,7 @@ static class Hmrc
         app.MapPost("/create-test-user/organisations", () =>
         {
             string vrn;
-            do vrn = random.Next(100000000, 999999999).ToString(); while (returns.Keys.Any(k => k.StartsWith(vrn + "/")));
+            do vrn = random.Next(100000000, 999999999).ToString(); while (!vrns.Add(vrn));
             string userId = random.NextInt64(100000000000, 999999999999).ToString();
             return Results.Json(new
             {
