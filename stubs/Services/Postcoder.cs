@@ -52,10 +52,10 @@ static class Postcoder
             var onPage = found.Skip(from).Take(PageSize).Select(a =>
             {
                 // The address's lines folded into as many as the caller asks for; the last takes the rest.
-                var data = a!["lines"]!.AsArray().Select(l => (string)l!).ToList();
+                var given = a!["lines"]!.AsArray().Select(l => (string)l!).ToList();
                 int max = Math.Max(1, lines ?? 2);
-                var folded = data.Take(max - 1).ToList();
-                if (data.Count >= max) folded.Add(string.Join(", ", data.Skip(max - 1)));
+                var folded = given.Take(max - 1).ToList();
+                if (given.Count >= max) folded.Add(string.Join(", ", given.Skip(max - 1)));
                 var address = new XElement("Address");
                 if (a["organisation"] != null) address.Add(new XElement("organisation", (string)a["organisation"]!));
                 address.Add(folded.Select((l, i) => new XElement("line" + (i + 1), l)));
