@@ -258,11 +258,14 @@ namespace garbeRo
                     sEmailBody,
                     null, "text/html");
 
-                //add them to the message
-                oMail.AlternateViews.Add(txtView);
-                // Order matters: mail clients show the last alternative they support, so the HTML
-                // view must come after the plain-text view.
-                oMail.AlternateViews.Add(htmlView);
+                //add them to the message; a plain-text body goes as it is, with no views
+                if (bEmailBodyIsHTML)
+                {
+                    oMail.AlternateViews.Add(txtView);
+                    // Order matters: mail clients show the last alternative they support, so the HTML
+                    // view must come after the plain-text view.
+                    oMail.AlternateViews.Add(htmlView);
+                }
 
                 //add the attachments if any
                 for (int i = 0; i < this.iNumAttachments; i++)

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -303,20 +304,28 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // An empty error body skips parsing. sMessage stays empty, and the fallback
-                    // branch below then includes the whole exception text instead.
-                    if(sExceptionResponse != "")
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
-                        // This is a substring test on the raw body, so "error" also matches
-                        // "errors" and "error_description". SelectToken can then return null for a
-                        // body that only has "errors".
-                        if (sExceptionResponse.Contains("error"))
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    // An empty error body, or one that is not a JSON object, such as a gateway's HTML
+                    // page, skips parsing. sMessage stays empty, and the fallback branch below then
+                    // includes the whole exception text instead.
+                    if(joe != null)
+                    {
+                        // The body's own "error" field is the code. A body without one, such as
+                        // one that only has "errors", gives "???".
+                        if (joe.SelectToken("error") != null)
                             sCode = joe.SelectToken("error").ToString();
                         else
                             sCode = "???";
 
-                        if (sExceptionResponse.Contains("error_description"))
+                        if (joe.SelectToken("error_description") != null)
                             sMessage = joe.SelectToken("error_description").ToString();
                         else
                             sMessage = "??????";
@@ -429,15 +438,24 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
-                        if (sExceptionResponse.Contains("error"))
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
+                        if (joe.SelectToken("error") != null)
                             sCode = joe.SelectToken("error").ToString();
                         else
                             sCode = "???";
 
-                        if (sExceptionResponse.Contains("error_description"))
+                        if (joe.SelectToken("error_description") != null)
                             sMessage = joe.SelectToken("error_description").ToString();
                         else
                             sMessage = "??????";
@@ -556,9 +574,18 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
                         // The API error bodies use either "statusCode" or "code". The first one
                         // present wins. If neither is present, sCode stays empty.
                         if (sExceptionResponse.Contains("statusCode"))
@@ -714,9 +741,18 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
                         if (sExceptionResponse.Contains("statusCode"))
                             sCode = joe.SelectToken("statusCode").ToString();
                         else if(sExceptionResponse.Contains("code"))
@@ -848,9 +884,18 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
                         if (sExceptionResponse.Contains("statusCode"))
                             sCode = joe.SelectToken("statusCode").ToString();
                         else if(sExceptionResponse.Contains("code"))
@@ -987,9 +1032,18 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
                         if (sExceptionResponse.Contains("statusCode"))
                             sCode = joe.SelectToken("statusCode").ToString();
                         else if(sExceptionResponse.Contains("code"))
@@ -1126,9 +1180,18 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    if(sExceptionResponse != "")
+                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
+                    JObject joe = null;
+                    try
                     {
-                        JObject joe = JObject.Parse(sExceptionResponse);
+                        joe = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+
+                    if(joe != null)
+                    {
                         if (sExceptionResponse.Contains("statusCode"))
                             sCode = joe.SelectToken("statusCode").ToString();
                         else if(sExceptionResponse.Contains("code"))
@@ -1269,15 +1332,24 @@ namespace selvaLia
                     string sMessage = "";
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
-                    JObject joeErr = JObject.Parse(sExceptionResponse);
+                    // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
+                    // and message empty.
+                    JObject joeErr = new JObject();
+                    try
+                    {
+                        joeErr = JObject.Parse(sExceptionResponse);
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
 
                     if (sExceptionResponse.Contains("statusCode"))
-                        sCode = joeErr.SelectToken("statusCode").ToString();
+                        sCode = joeErr.SelectToken("statusCode")?.ToString();
                     else
-                        sCode = joeErr.SelectToken("code").ToString();
+                        sCode = joeErr.SelectToken("code")?.ToString();
 
                     if (sExceptionResponse.Contains("message"))
-                        sMessage = joeErr.SelectToken("message").ToString();
+                        sMessage = joeErr.SelectToken("message")?.ToString();
 
                     var httpResponse = (HttpWebResponse)response;
                     switch (httpResponse.StatusCode)
@@ -1375,9 +1447,18 @@ namespace selvaLia
                     if (exception.Response == null)
                         return "Err:NULL - WebException response:" + Environment.NewLine + Environment.NewLine + exception.ToString();
 
-                    JObject joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    string sCode = joe.SelectToken("code").ToString();
-                    string sMessage = joe.SelectToken("message").ToString();
+                    // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
+                    // and message empty.
+                    JObject joe = new JObject();
+                    try
+                    {
+                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                    string sCode = joe.SelectToken("code")?.ToString();
+                    string sMessage = joe.SelectToken("message")?.ToString();
 
                     var httpResponse = (HttpWebResponse)response;
                     switch (httpResponse.StatusCode)
@@ -1504,9 +1585,18 @@ namespace selvaLia
                     if (exception.Response == null)
                         return "Err:NULL - WebException response:" + Environment.NewLine + Environment.NewLine + exception.ToString();
 
-                    JObject joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    String sCode = joe.SelectToken("code").ToString();
-                    String sMessage = joe.SelectToken("message").ToString();
+                    // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
+                    // and message empty.
+                    JObject joe = new JObject();
+                    try
+                    {
+                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                    String sCode = joe.SelectToken("code")?.ToString();
+                    String sMessage = joe.SelectToken("message")?.ToString();
 
                     var httpResponse = (HttpWebResponse)response;
                     switch (httpResponse.StatusCode)
@@ -1697,9 +1787,18 @@ namespace selvaLia
                     if (exception.Response == null)
                         return "Err:NULL - WebException response:" + Environment.NewLine + Environment.NewLine + exception.ToString();
 
-                    JObject joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    string sCode = joe.SelectToken("code").ToString();
-                    string sMessage = joe.SelectToken("message").ToString();
+                    // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
+                    // and message empty.
+                    JObject joe = new JObject();
+                    try
+                    {
+                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                    string sCode = joe.SelectToken("code")?.ToString();
+                    string sMessage = joe.SelectToken("message")?.ToString();
 
                     var httpResponse = (HttpWebResponse)response;
                     switch (httpResponse.StatusCode)
@@ -1953,20 +2052,23 @@ namespace selvaLia
 
             try
             {
-                var g = Graphics.FromHwnd(IntPtr.Zero);
-                IntPtr desktop = g.GetHdc();
+                // Disposing the Graphics also releases the device context if GetDeviceCaps throws.
+                using (var g = Graphics.FromHwnd(IntPtr.Zero))
+                {
+                    IntPtr desktop = g.GetHdc();
 
-                int LogicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
-                int PhysicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);
+                    int LogicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
+                    int PhysicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);
 
-                // DESKTOPVERTRES is the real pixel height and VERTRES is the height the process
-                // sees when it is not DPI-aware. For example, 2160 / 1440 gives 1.5 at 150%
-                // scaling. For a DPI-aware process both values match and the ratio is 1.
-                processVerticalScaleFactor = (float)PhysicalScreenHeight / (float)LogicalScreenHeight;
-                // LOGPIXELSY divided by the 96-DPI baseline is the second estimate. For example,
-                // 144 / 96 gives 1.5. It is only used when the vertical ratio is not above 1.
-                processHorizontalScaleFactor = ((float)GetDeviceCaps(desktop, (int)DeviceCap.LOGPIXELSY) / 96);
-                g.ReleaseHdc();
+                    // DESKTOPVERTRES is the real pixel height and VERTRES is the height the process
+                    // sees when it is not DPI-aware. For example, 2160 / 1440 gives 1.5 at 150%
+                    // scaling. For a DPI-aware process both values match and the ratio is 1.
+                    processVerticalScaleFactor = (float)PhysicalScreenHeight / (float)LogicalScreenHeight;
+                    // LOGPIXELSY divided by the 96-DPI baseline is the second estimate. For example,
+                    // 144 / 96 gives 1.5. It is only used when the vertical ratio is not above 1.
+                    processHorizontalScaleFactor = ((float)GetDeviceCaps(desktop, (int)DeviceCap.LOGPIXELSY) / 96);
+                    g.ReleaseHdc();
+                }
             }
             catch (Exception ex)
             {
@@ -2006,7 +2108,7 @@ namespace selvaLia
                     // Bounds are reported in the scaled coordinate space, so multiplying by the
                     // factor gives physical pixels. For example, 1280 × 1.5 gives width=1920. A
                     // non-integer product is written with a decimal point and is not rounded.
-                    sScreenDetails += "width=" + (oMonitorDetail.Bounds.Width * fScaleFactor) + "&height=" + (oMonitorDetail.Bounds.Height * fScaleFactor) + "&scaling-factor=" + fScaleFactor + "&colour-depth=" + oMonitorDetail.BitsPerPixel;
+                    sScreenDetails += "width=" + (oMonitorDetail.Bounds.Width * fScaleFactor).ToString(CultureInfo.InvariantCulture) + "&height=" + (oMonitorDetail.Bounds.Height * fScaleFactor).ToString(CultureInfo.InvariantCulture) + "&scaling-factor=" + fScaleFactor.ToString(CultureInfo.InvariantCulture) + "&colour-depth=" + oMonitorDetail.BitsPerPixel;
                 }
             }
             catch (Exception ex)

@@ -169,8 +169,16 @@ namespace peldaNo
                         case HttpStatusCode.Unauthorized:
                             // For 401 the service body is expected as
                             // {"error":{"messages":["..."]}}, and only the first message is kept.
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -261,15 +269,31 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         // Here a 404 carries the service's own message, taken from the first entry
                         // of error.messages.
                         case HttpStatusCode.NotFound:
-                            object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult2 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -358,13 +382,29 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:
-                            object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult2 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -480,13 +520,29 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
-                            object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult2 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case 500:
@@ -641,8 +697,16 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
@@ -768,8 +832,16 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:
@@ -896,8 +968,16 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
@@ -1041,15 +1121,31 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
                             // Here a 404 uses the service's first error message instead of the
                             // troubleshooting text.
-                            object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult2 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case 500:
@@ -1159,8 +1255,16 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                            var errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
+                            var errorResult1 = wex.Message;
+                            try
+                            {
+                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:

@@ -112,20 +112,22 @@ namespace belveVio
                     HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(string.Format(sBaseURL + "{0}/codepoint/{1}/{2}", sWebAPIAccountKey, sMethodName, Uri.EscapeDataString(sSearchTerm)));
                     oReq.Method = "GET";
                     oReq.Accept = "application/json"; // Request Output in json Format
-                    HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse();
-                    StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
-                    string sOutput = oSReader.ReadToEnd();
-                    oResp.Close();
-                    return sOutput;
+                    using (HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse())
+                    {
+                        StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
+                        string sOutput = oSReader.ReadToEnd();
+                        oResp.Close();
+                        return sOutput;
+                    }
                 }
                 catch (WebException oWE)
                 {
                     using (WebResponse oResponse = oWE.Response)
                     {
                         // oWE.Response is null when no HTTP response arrived, for example on a DNS
-                        // or connection failure. The cast then leaves a null, and reading
-                        // StatusCode throws inside the catch block, so the general Exception
-                        // handler below does not catch it.
+                        // or connection failure, so there is no status to report.
+                        if (oResponse == null)
+                            return "Err:" + oWE.ToString();
                         HttpStatusCode sCode = ((HttpWebResponse)oResponse).StatusCode;
                         switch (sCode)
                         {
@@ -179,16 +181,20 @@ namespace belveVio
                     oReq.Method = "GET";
                     oReq.Accept = "application/xml"; // Request Output in xml Format
 
-                    HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse();
-                    StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
-                    string sOutput = oSReader.ReadToEnd();
-                    oResp.Close();
-                    return sOutput;
+                    using (HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse())
+                    {
+                        StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
+                        string sOutput = oSReader.ReadToEnd();
+                        oResp.Close();
+                        return sOutput;
+                    }
                 }
                 catch (WebException oWE)
                 {
                     using (WebResponse oResponse = oWE.Response)
                     {
+                        if (oResponse == null)
+                            return "Err:" + oWE.ToString();
                         HttpStatusCode sCode = ((HttpWebResponse)oResponse).StatusCode;
                         switch (sCode)
                         {
@@ -289,10 +295,12 @@ namespace belveVio
                     HttpWebRequest oReq = (HttpWebRequest)WebRequest.Create(sWebRequest);
                     oReq.Method = "GET";
                     oReq.Accept = "application/xml"; // Request Output in xml Format
-                    HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse();
-                    StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
-                    sAddresses = oSReader.ReadToEnd();
-                    oResp.Close();
+                    using (HttpWebResponse oResp = (HttpWebResponse)oReq.GetResponse())
+                    {
+                        StreamReader oSReader = new StreamReader(oResp.GetResponseStream());
+                        sAddresses = oSReader.ReadToEnd();
+                        oResp.Close();
+                    }
 
                     // Check if more addresses exist
                     if (sAddresses.Contains("<morevalues>"))
@@ -360,8 +368,9 @@ namespace belveVio
                                 int iNextPageAddressesStart = sNextPage.IndexOf("<Address>");
                                 if (iNextPageAddressesStart != -1)
                                 {
-                                    // Remove the </Addresses> from the main string
-                                    sAddresses = sAddresses.Replace("</Addresses>", "");
+                                    // Cut the main string at its </Addresses>, as the Next Response brings
+                                    // the closing tags again
+                                    sAddresses = sAddresses.Substring(0, sAddresses.IndexOf("</Addresses>"));
                                     // Add the Addresses from the Next Response
                                     sAddresses = sAddresses + sNextPage.Substring(iNextPageAddressesStart);
                                 }
@@ -395,6 +404,8 @@ namespace belveVio
                 {
                     using (WebResponse oResponse = oWE.Response)
                     {
+                        if (oResponse == null)
+                            return "Err:" + oWE.ToString();
                         HttpStatusCode sCode = ((HttpWebResponse)oResponse).StatusCode;
                         switch (sCode)
                         {

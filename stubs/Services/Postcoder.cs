@@ -66,7 +66,7 @@ static class Postcoder
             if (from + PageSize < found.Count)
                 onPage.Last().Add(new XElement("morevalues", "true"), new XElement("nextpage", (page ?? 0) + 1),
                     new XElement("totalresults", found.Count));
-            return Xml(new XElement("Addresses", onPage));
+            return Xml(new XElement("PostcodeSearch", new XElement("Addresses", onPage)));
         });
     }
 }

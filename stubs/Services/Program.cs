@@ -8,6 +8,9 @@ builder.Logging.ClearProviders();
 var app = builder.Build();
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
 
+// An error reply that has no body of its own gets a plain-text one, as from a web server or a gateway.
+app.UseStatusCodePages();
+
 // The stand-ins keep their state in memory and serve one request at a time.
 var gate = new SemaphoreSlim(1);
 app.Use(async (context, next) =>

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using garbeRo;
 using Xunit;
 
@@ -60,6 +61,23 @@ namespace BackEnd.Tests
             Assert.Matches("(?i)content-type: text/plain[^\n]*\n(.+\n)*\nTotal 12.50\n", sMessage);
             Assert.Matches("(?i)content-type: text/html[^\n]*\n(.+\n)*\n<p>Total <b>12.50</b></p>\n", sMessage);
             Assert.Contains(Path.GetFileName(sAttachment), sMessage);
+        }
+
+        [Fact]
+        public void SendEmail_PlainTextBodyStaysPlain()
+        {
+            string sSubject = "Note " + Guid.NewGuid().ToString("N");
+            clsEmailSMTP oEmail = NewEmail();
+            oEmail.SetEmailSubject(sSubject);
+            oEmail.SetEmailBody("Total: 12.50\r\nPaid by <card>");
+            oEmail.SetEmailBodyIsHTML(false);
+
+            Assert.Equal("OK", oEmail.SendEmail());
+
+            string sMessage = Directory.GetFiles(sMailbox).Select(File.ReadAllText).Single(s => s.Contains(sSubject));
+            string[] sParts = sMessage.Split(new[] { "\n\n" }, 2, StringSplitOptions.None);
+            Assert.Contains("Content-Type: text/plain", sParts[0]);
+            Assert.Equal("Total: 12.50\r\nPaid by <card>", Encoding.UTF8.GetString(Convert.FromBase64String(sParts[1].Trim())));
         }
 
         [Fact]

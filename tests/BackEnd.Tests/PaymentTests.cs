@@ -113,6 +113,8 @@ namespace BackEnd.Tests
             oHost = NewHost();
             Assert.Equal("Err:404 - Unavailable terminal or no data available for: no-such-terminal", oHost.GetStatusOfSpecificTerminal("no-such-terminal"));
             Assert.Equal("Err:404 - Unavailable terminal or no data available for: " + sOfflineTerminal, oHost.StartTransactionOnSpecificTerminal(sOfflineTerminal, "sale", 100, "GBP"));
+            // An empty terminal id leaves a path the host does not serve; its 404 body is not the service's JSON.
+            Assert.Equal("Err:404 - The remote server returned an error: (404) Not Found.", oHost.GetListOfTransactionsForSpecificTerminal(""));
             Assert.Equal("Err:422 - Invalid value. (Amount must be between 1 and 99999999)", oHost.StartTransactionOnSpecificTerminal(sTerminal, "sale", 0, "GBP"));
             Assert.Equal("Err:422 - Invalid value. (Transaction Type = 'loan').", oHost.StartTransactionOnSpecificTerminal(sTerminal, "loan", 100, "GBP"));
 

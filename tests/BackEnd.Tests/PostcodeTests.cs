@@ -47,7 +47,7 @@ namespace BackEnd.Tests
         [Fact]
         public void GetUKAddresses_OnePage()
         {
-            XElement oAddresses = XElement.Parse(NewLookup("EX1 1AA").GetUKAddresses());
+            XElement oAddresses = XElement.Parse(NewLookup("EX1 1AA").GetUKAddresses()).Element("Addresses");
             Assert.Equal(2, oAddresses.Elements("Address").Count());
             XElement oFirst = oAddresses.Elements("Address").First();
             Assert.Equal("Corner Shop Ltd", (string)oFirst.Element("organisation"));
@@ -68,11 +68,11 @@ namespace BackEnd.Tests
             oLookup.SetMaxNumOfAddressesToReturn(20);
             oLookup.SetCreateXMLFilesLocation(sFolder);
 
-            XElement oAddresses = XElement.Parse(oLookup.GetUKAddresses());
+            XElement oAddresses = XElement.Parse(oLookup.GetUKAddresses()).Element("Addresses");
             Assert.Equal(Enumerable.Range(1, 7).Select(i => i + " Mill Lane"),
                 oAddresses.Elements("Address").Select(a => a.Elements().Where(e => e.Name.LocalName.StartsWith("line")).Last().Value));
             XElement oSaved = XElement.Load(Path.Combine(sFolder, "@tmpAddresses.xml"));
-            Assert.Equal(7, oSaved.Elements("Address").Count());
+            Assert.Equal(7, oSaved.Element("Addresses").Elements("Address").Count());
         }
 
         [Fact]
@@ -95,6 +95,31 @@ namespace BackEnd.Tests
             oLookup.SetMaxNumOfAddressesToReturn(5);
             Assert.Equal("Err:The number of Address Search Results to return exceeds the Limit that is currently set." + Environment.NewLine + Environment.NewLine +
                 "Limit currently set to: 5" + Environment.NewLine + "Address Search Results: 7", oLookup.GetUKAddresses());
+        }
+
+        // A caller whose PostcoderBaseURL names a port where nothing listens gets no HTTP reply at all.
+        [Fact]
+        public void NoReply_ReturnsErr()
+        {
+            string sConfig = Path.Combine(Path.GetTempPath(), "offline-" + Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(sConfig, "<configuration><appSettings><add key=\"PostcoderBaseURL\" value=\"https://localhost:1/pcw/\" /></appSettings></configuration>");
+            AppDomain oDomain = AppDomain.CreateDomain("offline", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = sConfig });
+            try
+            {
+                oDomain.DoCallBack(LookUpOffline);
+                foreach (string sResult in (string[])oDomain.GetData("results"))
+                    Assert.StartsWith("Err:System.Net.WebException", sResult);
+            }
+            finally
+            {
+                AppDomain.Unload(oDomain);
+            }
+        }
+
+        static void LookUpOffline()
+        {
+            clsWebPostcodeAPI oLookup = NewLookup("EX1 1AA");
+            AppDomain.CurrentDomain.SetData("results", new[] { oLookup.IsPostcodeValid(), oLookup.GetAccountStatus(), oLookup.GetUKAddresses() });
         }
     }
 }

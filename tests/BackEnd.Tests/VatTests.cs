@@ -208,6 +208,8 @@ namespace BackEnd.Tests
             Assert.Contains("Code = INVALID_DATE_TO", oVat.RetrieveVATObligationsAPI(sToken, sVrn, "2026-01-01", "2026-13-01", ""));
             Assert.Contains("Code = INVALID_DATE_RANGE", oVat.RetrieveVATObligationsAPI(sToken, sVrn, "2026-03-31", "2026-01-01", ""));
             Assert.Contains("Code = INVALID_STATUS", oVat.RetrieveVATObligationsAPI(sToken, sVrn, "2026-01-01", "2026-03-31", "X"));
+            // An empty VRN leaves a path the service does not serve, and its 404 body is plain text.
+            Assert.StartsWith("Err:404 [RetrieveVATObligationsAPI] - The remote server returned an error: (404) Not Found...", oVat.RetrieveVATObligationsAPI(sToken, "", "2026-01-01", "2026-03-31", ""));
 
             sResult = Submit(oVat, sToken, sVrn, "26A2", 999m);
             Assert.StartsWith("Err:400 [SubmitVATReturnForPeriodAPI]", sResult);
