@@ -251,6 +251,20 @@ namespace selvaLia
             }
         }
 
+        // An error reply's body as a JSON object, or null when it is empty or not a JSON object, such
+        // as a gateway's HTML page.
+        private static JObject ParseErrorBody(string sBody)
+        {
+            try
+            {
+                return JObject.Parse(sBody);
+            }
+            catch (JsonReaderException)
+            {
+                return null;
+            }
+        }
+
         //---------------------------------------------------------------
         public string ApplyAuthorisationCodeToGetTokens(string sAuthorisationCode)
         {
@@ -304,14 +318,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     // An empty error body, or one that is not a JSON object, such as a gateway's HTML
                     // page, skips parsing. sMessage stays empty, and the fallback branch below then
@@ -438,15 +445,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -574,15 +573,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -741,15 +732,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -884,15 +867,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -1032,15 +1007,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -1180,15 +1147,7 @@ namespace selvaLia
 
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
 
-                    // A body that is not a JSON object, such as a gateway's HTML page, is not parsed.
-                    JObject joe = null;
-                    try
-                    {
-                        joe = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(sExceptionResponse);
 
                     if(joe != null)
                     {
@@ -1334,14 +1293,7 @@ namespace selvaLia
                     string sExceptionResponse = new StreamReader(exception.Response.GetResponseStream()).ReadToEnd();
                     // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
                     // and message empty.
-                    JObject joeErr = new JObject();
-                    try
-                    {
-                        joeErr = JObject.Parse(sExceptionResponse);
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joeErr = ParseErrorBody(sExceptionResponse) ?? new JObject();
 
                     if (sExceptionResponse.Contains("statusCode"))
                         sCode = joeErr.SelectToken("statusCode")?.ToString();
@@ -1449,14 +1401,7 @@ namespace selvaLia
 
                     // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
                     // and message empty.
-                    JObject joe = new JObject();
-                    try
-                    {
-                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd()) ?? new JObject();
                     string sCode = joe.SelectToken("code")?.ToString();
                     string sMessage = joe.SelectToken("message")?.ToString();
 
@@ -1587,14 +1532,7 @@ namespace selvaLia
 
                     // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
                     // and message empty.
-                    JObject joe = new JObject();
-                    try
-                    {
-                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd()) ?? new JObject();
                     String sCode = joe.SelectToken("code")?.ToString();
                     String sMessage = joe.SelectToken("message")?.ToString();
 
@@ -1789,14 +1727,7 @@ namespace selvaLia
 
                     // A body that is not a JSON object, such as a gateway's HTML page, leaves the code
                     // and message empty.
-                    JObject joe = new JObject();
-                    try
-                    {
-                        joe = JObject.Parse(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
-                    }
-                    catch (JsonReaderException)
-                    {
-                    }
+                    JObject joe = ParseErrorBody(new StreamReader(exception.Response.GetResponseStream()).ReadToEnd()) ?? new JObject();
                     string sCode = joe.SelectToken("code")?.ToString();
                     string sMessage = joe.SelectToken("message")?.ToString();
 

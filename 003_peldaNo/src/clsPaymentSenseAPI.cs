@@ -88,6 +88,23 @@ namespace peldaNo
 
         // -----------------------------------------------------------------------------------------------------------------
 
+        // The first of error.messages in a 401 or 404 reply's body, or the exception's own message
+        // when the body is not JSON or has no error.messages.
+        private static string FirstErrorMessage(WebException wex)
+        {
+            try
+            {
+                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                return (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
+            }
+            catch (Exception)
+            {
+                return wex.Message;
+            }
+        }
+
+        // -----------------------------------------------------------------------------------------------------------------
+
         // --- ( 1. GET LIST OF CONNECTED TERMINALS ) ---
 
         // Retrives a list of the terminals that are connected to the Host instance. The terminal Id is required for performing operations on a terminal such as taking payments, fetching transaction data or receiving status updates.
@@ -169,16 +186,7 @@ namespace peldaNo
                         case HttpStatusCode.Unauthorized:
                             // For 401 the service body is expected as
                             // {"error":{"messages":["..."]}}, and only the first message is kept.
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -269,31 +277,13 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         // Here a 404 carries the service's own message, taken from the first entry
                         // of error.messages.
                         case HttpStatusCode.NotFound:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult2 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult2 = FirstErrorMessage(wex);
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -382,29 +372,11 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult2 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult2 = FirstErrorMessage(wex);
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case HttpStatusCode.InternalServerError:
@@ -520,29 +492,11 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult2 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult2 = FirstErrorMessage(wex);
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case 500:
@@ -697,16 +651,7 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
@@ -832,16 +777,7 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:
@@ -968,16 +904,7 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
@@ -1121,31 +1048,13 @@ namespace peldaNo
                     switch ((int)httpErrorResponse.StatusCode)
                     {
                         case 401:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case 404:
                             // Here a 404 uses the service's first error message instead of the
                             // troubleshooting text.
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult2 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr2 = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult2 = (responseObjectErr2 as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult2 = FirstErrorMessage(wex);
                             sResult = "Err:404 - " + errorResult2;
                             break;
                         case 500:
@@ -1255,16 +1164,7 @@ namespace peldaNo
                     switch (httpErrorResponse.StatusCode)
                     {
                         case HttpStatusCode.Unauthorized:
-                            // A body that is not JSON, or has no error.messages, leaves the exception's own message.
-                            var errorResult1 = wex.Message;
-                            try
-                            {
-                                object responseObjectErr = JsonConvert.DeserializeObject(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
-                                errorResult1 = (responseObjectErr as dynamic).error["messages"][0].Value.ToString();
-                            }
-                            catch (Exception)
-                            {
-                            }
+                            var errorResult1 = FirstErrorMessage(wex);
                             sResult = "Err:401 - " + errorResult1;
                             break;
                         case HttpStatusCode.NotFound:
